@@ -54,8 +54,10 @@ public partial class MainWindow : Window
         RememberMeCheckBox.IsChecked = _config.RememberMe;
         InstallDirectoryTextBox.Text = _config.InstallDirectory;
         ManageInstallDirectoryTextBox.Text = _config.InstallDirectory;
+        // Checking the first box saves both boxes, so the second value is read before that save.
+        var minimizeToTrayOnMinimize = _config.MinimizeToTrayOnMinimize;
         CloseToTrayOnCloseCheckBox.IsChecked = _config.CloseToTrayOnClose;
-        MinimizeToTrayOnMinimizeCheckBox.IsChecked = _config.MinimizeToTrayOnMinimize;
+        MinimizeToTrayOnMinimizeCheckBox.IsChecked = minimizeToTrayOnMinimize;
 
         UpdateStaticUiText();
         await InitializeLauncherAsync();
@@ -196,7 +198,8 @@ public partial class MainWindow : Window
 
         _stickyStatusMessage = null;
         SetStatus("Logged out.", sticky: false);
-        RefreshUiState();
+        // SetBusy enables the login inputs again now that the token is cleared.
+        SetBusy(false);
     }
 
     private void CreateAccountLinkButton_Click(object sender, RoutedEventArgs e)
