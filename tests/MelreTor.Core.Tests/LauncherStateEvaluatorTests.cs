@@ -45,6 +45,15 @@ public sealed class LauncherStateEvaluatorTests
     }
 
     [Fact]
+    public void MaintenanceKeepsItsMessageAndBlocksPlayForACurrentInstall()
+    {
+        var state = _evaluator.Evaluate(InstalledConfig("2.0.0"), Manifest(maintenance: true), true, false);
+        Assert.False(state.CanPlay);
+        Assert.True(state.CanRepair);
+        Assert.Equal("Servers are down.", state.StatusText);
+    }
+
+    [Fact]
     public void StatusTellsWhatIsMissingBeforeAnythingIsOffered()
     {
         var noManifest = _evaluator.Evaluate(new LauncherConfig(), null, true, false);

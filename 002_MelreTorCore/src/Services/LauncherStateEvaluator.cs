@@ -70,7 +70,7 @@ public sealed class LauncherStateEvaluator
         {
             state.StatusText = "Update required: " + manifest.Version;
         }
-        else
+        else if (manifest.Maintenance?.IsActive != true)
         {
             state.StatusText = "Ready to play.";
         }
