@@ -371,9 +371,12 @@ public partial class MainWindow : Window
             // The short delay lets the status and button state render before the window hides to
             // the tray.
             await Task.Delay(300);
-            // This always hides to the tray after launch, whatever MinimizeToTrayOnMinimize says.
-            // The Exited handler brings the window back.
-            MinimizeToTray();
+            // This hides to the tray after launch, whatever MinimizeToTrayOnMinimize says, unless
+            // the game already exited during the delay. The Exited handler brings the window back.
+            if (_isGameRunning)
+            {
+                MinimizeToTray();
+            }
         }
         catch (Exception ex)
         {
