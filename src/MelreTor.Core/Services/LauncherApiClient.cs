@@ -191,8 +191,8 @@ public sealed class LauncherApiClient
     private sealed class CreateLaunchSessionRequest
     {
         /// <summary>
-        /// Explicit names are needed because the request is serialized at 143 without _jsonOptions,
-        /// so the payload would otherwise use PascalCase.
+        /// Explicit names are needed because CreateLaunchSessionAsync serializes the request without
+        /// _jsonOptions, so the payload would otherwise use PascalCase.
         /// </summary>
         [JsonPropertyName("launcherVersion")]
         public string LauncherVersion { get; set; } = string.Empty;
